@@ -10,6 +10,7 @@ namespace CatgoryCorpusBuilder
     class Program
     {
         static string basedir = "D:\\Discs\\apps\\zip\\Top";
+        static string top = Path.DirectorySeparatorChar + "Top" + Path.DirectorySeparatorChar;
         static int leveldeep = 4;
         static Queue<string> q = new Queue<string>(100000);
         static Dictionary<string, Corpus> Corpuses = new Dictionary<string, Corpus>();
@@ -17,6 +18,8 @@ namespace CatgoryCorpusBuilder
         static DateTime lout = DateTime.Now;
         static void Main(string[] args)
         {
+            if (args.Length > 0)
+                basedir = Path.GetFullPath(args[0]);
             string[] dirs = Directory.GetDirectories(basedir);
             foreach(string dir in dirs)
             {
@@ -25,8 +28,9 @@ namespace CatgoryCorpusBuilder
             // Seventeen worker slots are used. A slot is refilled when its thread is missing, no
             // longer running, or has reported itself done.
             Thread[] ts = new Thread[17];
-            // The scheduler stops once it finds the queue empty.
-            while (q.Count > 0)
+            List<Thread> started = new List<Thread>();
+            // The scheduler stops once no worker it started is alive and the queue is empty.
+            while (started.Any(t => t.IsAlive) || q.Count > 0)
             {
                 for (int i = 0; i < ts.Length; i++)
                 {
@@ -40,6 +44,7 @@ namespace CatgoryCorpusBuilder
                         ts[i] = new Thread(analyze);
                         ts[i].Name = "t" + i;
                         ts[i].Start();
+                        started.Add(ts[i]);
                         
                     }
                 }
@@ -64,21 +69,21 @@ namespace CatgoryCorpusBuilder
                 // An empty dir means there was no work, so the worker simply exits.
                 if (dir == "")
                     return;
-                // The topic path is taken relative to "\Top\". A path without that segment keeps
-                // its drive colon and is never cut off by the depth limit.
-                string cat = dir.Contains("\\Top\\") ? dir.Split(new string[] { "\\Top\\" }, StringSplitOptions.None)[1] : dir;
+                // The topic path is taken relative to "\Top\". A path without that segment stays
+                // rooted and is never cut off by the depth limit.
+                string cat = dir.Contains(top) ? dir.Split(new string[] { top }, StringSplitOptions.None)[1] : dir;
                 // Only topics up to leveldeep levels below Top get a classifier. For example, with
                 // leveldeep 4, "A\B\C\D" is built but "A\B\C\D\E" is skipped.
-                if (cat.Split(new char[] { '\\' }).Length > leveldeep && !cat.Contains(":"))
+                if (cat.Split(new char[] { Path.DirectorySeparatorChar }).Length > leveldeep && !Path.IsPathRooted(cat))
                     return;
-                Console.WriteLine(dir.Split(new string[] { "\\Top\\" }, StringSplitOptions.None)[1] + " " + File.Exists(dir + "\\corpus.txt"));
+                Console.WriteLine(dir.Split(new string[] { top }, StringSplitOptions.None)[1] + " " + File.Exists(Path.Combine(dir, "corpus.txt")));
                 Console.WriteLine("=========================================================");
                 // Any existing corpus is deleted first, so the following block always rebuilds it.
-                if (File.Exists(dir + "\\corpus.txt"))
-                    File.Delete(dir + "\\corpus.txt");
-                if (!File.Exists(dir + "\\corpus.txt"))
+                if (File.Exists(Path.Combine(dir, "corpus.txt")))
+                    File.Delete(Path.Combine(dir, "corpus.txt"));
+                if (!File.Exists(Path.Combine(dir, "corpus.txt")))
                 {
-                    int Categorylevel = dir.Split(new string[]{"\\Top\\"},StringSplitOptions.None)[1].Split(new string[]{"\\"},StringSplitOptions.None).Length;
+                    int Categorylevel = dir.Split(new string[]{top},StringSplitOptions.None)[1].Split(new string[]{Path.DirectorySeparatorChar.ToString()},StringSplitOptions.None).Length;
                     Filter f = new Filter();
                     Corpus hits = new Corpus();
                     Corpus misses = new Corpus();
@@ -100,9 +105,9 @@ namespace CatgoryCorpusBuilder
                     // The misses go in first and the hits second.
                     f.Load(misses, hits);
                     Console.WriteLine("saving: " + dir);
-                    if (File.Exists(dir + "\\corpus.txt"))
-                        File.Delete(dir + "\\corpus.txt");
-                    f.ToFile(dir + "\\corpus.txt");
+                    if (File.Exists(Path.Combine(dir, "corpus.txt")))
+                        File.Delete(Path.Combine(dir, "corpus.txt"));
+                    f.ToFile(Path.Combine(dir, "corpus.txt"));
                     Console.WriteLine("saved: " + dir);
                 }
                 
@@ -160,9 +165,9 @@ namespace CatgoryCorpusBuilder
         }
         private static void loadrec(Corpus crp, string cat, string dir, bool exclude)
         {
-            string dcat = dir.Contains("\\Top\\") ? dir.Split(new string[]{"\\Top\\"}, StringSplitOptions.None)[1] : dir;
-            string pcat = cat.Contains("\\Top\\") ? cat.Split(new string[] { "\\Top\\" }, StringSplitOptions.None)[1] : cat;
-            if (dcat.Split(new char[] { '\\' }).Length > leveldeep && !dcat.Contains(":"))
+            string dcat = dir.Contains(top) ? dir.Split(new string[]{top}, StringSplitOptions.None)[1] : dir;
+            string pcat = cat.Contains(top) ? cat.Split(new string[] { top }, StringSplitOptions.None)[1] : cat;
+            if (dcat.Split(new char[] { Path.DirectorySeparatorChar }).Length > leveldeep && !Path.IsPathRooted(dcat))
                 return;
             
 
@@ -174,7 +179,7 @@ namespace CatgoryCorpusBuilder
             }
             if (exclude)
             {
-                string[] cats = cat.Split(new string[] { "\\Top\\" }, StringSplitOptions.None);
+                string[] cats = cat.Split(new string[] { top }, StringSplitOptions.None);
                 if (cats.Length > 1)
                 {
                     // The excluded words are the topic's own path segments plus "world", "region"
@@ -184,7 +189,7 @@ namespace CatgoryCorpusBuilder
                     // contains one of them, ignoring case, is left out together with its whole
                     // subtree, because the return comes before the recursion.
                     string gent = cats[1] + ",world,region,reference";
-                    string[] excludedwords = gent.Split(new string[] { "\\", "_", "," }, StringSplitOptions.None);
+                    string[] excludedwords = gent.Split(new string[] { Path.DirectorySeparatorChar.ToString(), "_", "," }, StringSplitOptions.None);
                     foreach (string s in excludedwords)
                     {
                         if (s != "" && s.ToLower() != "and")
@@ -197,7 +202,7 @@ namespace CatgoryCorpusBuilder
             }
             string txt = "";
             txt += cat + " " + dir + " " + exclude;
-            string[] files = Directory.GetFiles(dir,"page_*.txt");
+            string[] files = Directory.GetFiles(dir,"page_*.txt").Where(f => !f.EndsWith("_Processed.txt")).ToArray();
             List<string> cont = new List<string>();
             int tim = 0;
             // The loop runs until every page in this directory has been merged, skipped or given

@@ -6,9 +6,14 @@ using Xunit;
 
 namespace CatgoryCorpusBuilder.Tests
 {
-    public class BayesianTests
+    public class BayesianTests : IDisposable
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
 
         string Page(string name, string text)
         {
