@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
@@ -13,8 +15,8 @@ namespace CatgoryCorpusBuilder
         static string top = Path.DirectorySeparatorChar + "Top" + Path.DirectorySeparatorChar;
         static int leveldeep = 4;
         static Queue<string> q = new Queue<string>(100000);
-        static Dictionary<string, Corpus> Corpuses = new Dictionary<string, Corpus>();
-        static List<string> donethreads = new List<string>();
+        static IDictionary<string, Corpus> Corpuses = new ConcurrentDictionary<string, Corpus>();
+        static ArrayList donethreads = ArrayList.Synchronized(new ArrayList());
         static DateTime lout = DateTime.Now;
         static void Main(string[] args)
         {
@@ -34,7 +36,7 @@ namespace CatgoryCorpusBuilder
             {
                 for (int i = 0; i < ts.Length; i++)
                 {
-                    if (ts[i] == null || !ts[i].IsAlive || ts[i].ThreadState != System.Threading.ThreadState.Running || donethreads.Contains("t" + i))
+                    if (ts[i] == null || !ts[i].IsAlive || donethreads.Contains("t" + i))
                     {
                         if (donethreads.Contains("t" + i))
                             donethreads.Remove("t" + i);
@@ -231,7 +233,7 @@ namespace CatgoryCorpusBuilder
                         // still parsing it.
                         if (!Corpuses.ContainsKey(file))
                         {
-                            lock (file)
+                            lock (string.Intern(file))
                             {
                                 try
                                 {
@@ -255,6 +257,7 @@ namespace CatgoryCorpusBuilder
                                 }
                                 catch (Exception ex)
                                 {
+                                    cont.Add(file);
                                     Console.WriteLine(ex.Message);
                                 }
                             }

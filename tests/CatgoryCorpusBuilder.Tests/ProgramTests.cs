@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace CatgoryCorpusBuilder.Tests
@@ -81,7 +82,11 @@ namespace CatgoryCorpusBuilder.Tests
             Assert.True(File.Exists(Path.Combine(top, "Science/page_1_Processed.txt")));
             string before = File.ReadAllText(Path.Combine(top, "Arts/corpus.txt"));
             Write("Arts/page_1.txt", "other words entirely");
-            Run();
+            // A cut cache is reported and passed over, not waited on.
+            Write("Regional/page_1.txt", "city");
+            Write("Regional/page_1_Processed.txt", "cut");
+            string output = Run();
+            Assert.DoesNotContain("Gave up on", output);
             Assert.Equal(before, File.ReadAllText(Path.Combine(top, "Arts/corpus.txt")));
             Assert.Empty(Directory.GetFiles(top, "*_Processed_Processed.txt", SearchOption.AllDirectories));
         }
@@ -99,6 +104,10 @@ namespace CatgoryCorpusBuilder.Tests
             Assert.Contains("page_9.txt", output);
             foreach (string topic in new[] { "Arts", "Arts/Sub", "Science", "Science/Sub" })
                 Assert.True(File.Exists(Path.Combine(top, topic, "corpus.txt")), topic);
+            // Workers wait on the unreadable page; a slot still gets no new thread before its last one closes.
+            HashSet<string> open = new HashSet<string>();
+            foreach (Match m in Regex.Matches(output, @"(Using|Closing) Thread :t?(\d+)"))
+                Assert.True(m.Groups[1].Value == "Using" ? open.Add(m.Groups[2].Value) : open.Remove(m.Groups[2].Value), m.Value);
         }
     }
 }
