@@ -30,9 +30,8 @@ namespace CatgoryCorpusBuilder
             // Seventeen worker slots are used. A slot is refilled when its thread is missing, no
             // longer running, or has reported itself done.
             Thread[] ts = new Thread[17];
-            List<Thread> started = new List<Thread>();
-            // The scheduler stops once no worker it started is alive and the queue is empty.
-            while (started.Any(t => t.IsAlive) || q.Count > 0)
+            // The scheduler stops once no worker in a slot is alive and the queue is empty.
+            while (ts.Any(t => t != null && t.IsAlive) || q.Count > 0)
             {
                 for (int i = 0; i < ts.Length; i++)
                 {
@@ -46,7 +45,6 @@ namespace CatgoryCorpusBuilder
                         ts[i] = new Thread(analyze);
                         ts[i].Name = "t" + i;
                         ts[i].Start();
-                        started.Add(ts[i]);
                         
                     }
                 }
