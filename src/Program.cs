@@ -83,7 +83,6 @@ namespace CatgoryCorpusBuilder
                     File.Delete(Path.Combine(dir, "corpus.txt"));
                 if (!File.Exists(Path.Combine(dir, "corpus.txt")))
                 {
-                    int Categorylevel = dir.Split(new string[]{top},StringSplitOptions.None)[1].Split(new string[]{Path.DirectorySeparatorChar.ToString()},StringSplitOptions.None).Length;
                     Filter f = new Filter();
                     Corpus hits = new Corpus();
                     Corpus misses = new Corpus();
@@ -200,8 +199,6 @@ namespace CatgoryCorpusBuilder
                     }
                 }
             }
-            string txt = "";
-            txt += cat + " " + dir + " " + exclude;
             string[] files = Directory.GetFiles(dir,"page_*.txt").Where(f => !f.EndsWith("_Processed.txt")).ToArray();
             List<string> cont = new List<string>();
             int tim = 0;
