@@ -187,8 +187,8 @@ namespace CatgoryCorpusBuilder
                     // reference, with "and" and empty pieces ignored. Any directory whose path
                     // contains one of them, ignoring case, is left out together with its whole
                     // subtree, because the return comes before the recursion.
-                    string gent = cats[1] + ",world,region,reference";
-                    string[] excludedwords = gent.Split(new string[] { Path.DirectorySeparatorChar.ToString(), "_", "," }, StringSplitOptions.None);
+                    string excludedtext = cats[1] + ",world,region,reference";
+                    string[] excludedwords = excludedtext.Split(new string[] { Path.DirectorySeparatorChar.ToString(), "_", "," }, StringSplitOptions.None);
                     foreach (string s in excludedwords)
                     {
                         if (s != "" && s.ToLower() != "and")
@@ -222,7 +222,7 @@ namespace CatgoryCorpusBuilder
                 {
                     if (!cont.Contains(file))
                     {
-                        bool prost = false;
+                        bool claimed = false;
                         // Corpuses is a cache shared by all workers and keyed by page file. A null
                         // entry is a placeholder meaning some thread has claimed the file and is
                         // still parsing it.
@@ -233,7 +233,7 @@ namespace CatgoryCorpusBuilder
                                 try
                                 {
                                     // This is checked again inside the lock so that only one
-                                    // thread claims a file. That thread sets prost and does the
+                                    // thread claims a file. That thread sets claimed and does the
                                     // slow parse outside the lock.
                                     if (!Corpuses.ContainsKey(file))
                                     {
@@ -246,7 +246,7 @@ namespace CatgoryCorpusBuilder
                                         else
                                         {
                                             Corpuses.Add(file, null);
-                                            prost = true;
+                                            claimed = true;
                                         }
                                     }
                                 }
@@ -258,7 +258,7 @@ namespace CatgoryCorpusBuilder
                             }
                             try
                             {
-                                if (prost)
+                                if (claimed)
                                 {
                                     Corpuses[file] = new Corpus(file);
                                     if (!File.Exists(file.Replace(".txt", "_Processed.txt")))
